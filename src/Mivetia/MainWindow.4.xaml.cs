@@ -19,7 +19,6 @@ using Windows.Graphics;
 using Windows.Storage.Streams;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Composition;
-using Microsoft.UI.Composition.Desktop;
 using System.Numerics;
 using WinDrawing = System.Drawing;
 using WinDrawing2D = System.Drawing.Drawing2D;
@@ -87,7 +86,7 @@ public sealed partial class MainWindow : Window
             using var handoff = new UpdateHandoff();
             // The presence of unins000.exe beside the app marks an existing installation; in that
             // case its directory is passed to the installer, otherwise null.
-            var installDirectory = File.Exists(Path.Combine(AppContext.BaseDirectory, "unins000.exe")) ? AppContext.BaseDirectory : null;
+            var installDirectory = File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "unins000.exe")) ? AppContext.BaseDirectory : null;
             var startInfo = handoff.CreateStartInfo(_downloadedUpdate!, !manual, installDirectory);
             var started = Process.Start(startInfo) ?? throw new IOException("Der Installer konnte nicht gestartet werden.");
             using (started)

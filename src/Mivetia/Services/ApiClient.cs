@@ -22,10 +22,10 @@ public sealed class ApiClient : IDisposable
     /// Redirects and cookies are turned off, so the bearer header is never sent on to another host
     /// and no cookie state builds up; only this constructor loads the saved token.
     /// </summary>
-    public ApiClient() : this(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }, true) { }
-    internal ApiClient(HttpMessageHandler handler, bool loadSavedToken = false)
+    public ApiClient(string server = Website) : this(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }, true, server) { }
+    internal ApiClient(HttpMessageHandler handler, bool loadSavedToken = false, string server = Website)
     {
-        _http = new HttpClient(handler) { BaseAddress = new Uri(Website), Timeout = Timeout.InfiniteTimeSpan };
+        _http = new HttpClient(handler) { BaseAddress = new Uri(server), Timeout = Timeout.InfiniteTimeSpan };
         if (loadSavedToken) SetToken(TokenVault.Load());
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("Mivetia/1.1 (Windows)");
     }

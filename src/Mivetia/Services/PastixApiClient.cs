@@ -5,7 +5,11 @@ using System.Text.Json.Serialization;
 
 namespace Mivetia.Services
 {
-    public record RemoteShare(string Id, string Url, bool HasPassword, DateTime? ExpiresAt, DateTime CreatedAt, string? Title = null, string? Description = null);
+    public record RemoteShare(string Id, string Url, bool HasPassword, DateTime? ExpiresAt, DateTime CreatedAt, string? Title = null, string? Description = null, DateTime? Revoked = null, int? MaximumViews = null);
+    public record RemoteFile(string Id, string Filename, long SizeBytes, string ContentType, string Kind, string? FolderId, DateTime CreatedAt, bool IsLegacyPublic, List<RemoteShare> ActiveShares);
+    public record RemoteFolder(string Id, string Name, string? ParentId);
+    public record FilePage(List<RemoteFile> Items, int Total, int Limit);
+    public record FolderPage(List<RemoteFolder> Items);
     public record SharePage(List<RemoteShare> Items);
     /// <summary>Titel- und Beschreibungsvorgaben für das Teilen eines Dateiinhalts.</summary>
     public record EmbedPreferences(string? Title, string? Description);

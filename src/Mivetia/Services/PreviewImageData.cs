@@ -1,4 +1,3 @@
-using Mivetia.Models;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 

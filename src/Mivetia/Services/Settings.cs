@@ -17,6 +17,8 @@ public sealed class Settings
     public bool EditBeforeUpload { get; set; }
     public bool Autostart { get; set; }
     public bool AutomaticUpdates { get; set; }
+    /// <summary>The server the app talks to; another address points it at a server on this machine.</summary>
+    public string ServerUrl { get; set; } = ApiClient.Website;
 
     public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mivetia");
 
