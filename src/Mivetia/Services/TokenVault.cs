@@ -27,5 +27,5 @@ public static class TokenVault
         File.WriteAllBytes(FilePath, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
     }
 
-    public static void Clear() => File.Delete(FilePath);
+    public static void Clear() { if (File.Exists(FilePath)) File.Delete(FilePath); }
 }
