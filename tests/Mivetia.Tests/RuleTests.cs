@@ -52,12 +52,6 @@ public class RuleTests
         Assert.Equal(message, Assert.IsType<IOException>(error.InnerException).Message);
     }
 
-    sealed class Unsized(byte[] bytes) : HttpContent
-    {
-        protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context) => stream.WriteAsync(bytes).AsTask();
-        protected override bool TryComputeLength(out long length) { length = 0; return false; }
-    }
-
     static ApiClient Thumbnails(HttpContent content, string type)
     {
         content.Headers.ContentType = new MediaTypeHeaderValue(type);
