@@ -21,6 +21,8 @@ public sealed partial class MainWindow : Window
 {
     private record FolderChoice(string Id, string Label);
 
+    private enum TransferState { Waiting, Uploading, Done, Failed, Cancelled }
+
     private sealed partial class TransferJob
     {
         public required string Path;
@@ -29,16 +31,9 @@ public sealed partial class MainWindow : Window
         public required long Length;
         public required DateTime LastWriteUtc;
         public string FolderId;
-        public string RequestId;
         public TransferState State;
         public CancellationTokenSource Cancellation;
         public RemoteFile Result;
-        public TextBlock Status;
-        public ProgressBar Progress;
-        public Button Cancel;
-        public Button Retry;
-        public Button Share;
-        public Border Row;
     }
 
     void ResizeLayout(object sender, SizeChangedEventArgs args)
@@ -57,7 +52,7 @@ public sealed partial class MainWindow : Window
         // it is marked handled and starts a paste import.
         if (FocusManager.GetFocusedElement(RootGrid.XamlRoot) is TextBox or PasswordBox) return;
         args.Handled = true;
-        Queue(() => Import(PasteImage));
+        Queue(() => Import(CapturePaste));
     }
 
     void Closing(AppWindow sender, AppWindowClosingEventArgs args)
@@ -116,4 +111,36 @@ public sealed partial class MainWindow : Window
     bool PrivateSaved(ComboBoxItem item) => (uint)item.Tag == _settings.PrivateHotkeyKey;
     FolderChoice Folder(RemoteFolder folder) => new(folder.Id, FolderPath(folder.Id));
     Task ReloadEmbed() => LoadEmbedSettings(false);
+
+    /// <summary>Brings the window back from the tray, also when a second launch hands over.</summary>
+    internal void ShowMain()
+    {
+        _shown = true;
+        AppWindow.Show();
+        Activate();
+    }
+
+    /// <summary>
+    /// Quitting from the tray asks first while work would be lost, as closing the window does.
+    /// </summary>
+    void Quit()
+    {
+        if (_pending is not null || _busy || _importing || TransfersNeedAttention) { ShowMain(); Queue(RequestQuit); return; }
+        _quit = true;
+        Close();
+    }
+
+    async Task RequestQuit()
+    {
+        if (_fileDialogOpen || _updateDialogOpen || _quitDialogOpen) return;
+        _quitDialogOpen = true;
+        try
+        {
+            var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = "Mivetia beenden?", Content = "Eine Aufnahme oder ein Upload ist noch offen und geht beim Beenden verloren.", PrimaryButtonText = "Beenden", CloseButtonText = "Abbrechen", DefaultButton = ContentDialogButton.Close };
+            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        }
+        finally { _quitDialogOpen = false; }
+        _quit = true;
+        Close();
+    }
 }

@@ -20,7 +20,7 @@ namespace Mivetia;
 
 public sealed partial class MainWindow
 {
-    sealed class TransferJob
+    sealed partial class TransferJob
     {
         public string RequestId = Guid.NewGuid().ToString("N");
         public TextBlock Status = new() { Text = "Wartet …", TextWrapping = TextWrapping.Wrap, FontSize = 12 };
@@ -31,7 +31,7 @@ public sealed partial class MainWindow
         public Border Row = new();
     }
 
-    void UploadAdditional(object _, RoutedEventArgs __) => UploadFile();
+    void UploadAdditional(object _, RoutedEventArgs __) => Queue(() => Import(ChooseFiles));
 
     async Task<(bool Confirmed, string? FolderId)> ChooseTargetFolder(string? excludedFolder, string title)
     {
@@ -67,7 +67,7 @@ public sealed partial class MainWindow
         // The root entry comes first and stays first; only the real folders are sorted by label.
         var choices = new List<FolderChoice> { new(null, "Meine Dateien (Start)") };
         choices.AddRange(folders.Where(f => !excluded.Contains(f.Id))
-            .Select(FolderLabel)
+            .Select(Folder)
             .OrderBy(f => f.Label));
         var combo = new ComboBox { Header = "Zielordner", ItemsSource = choices, DisplayMemberPath = nameof(FolderChoice.Label), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
         var dialog = new ContentDialog
@@ -149,22 +149,32 @@ public sealed partial class MainWindow
         finally { _fileDialogOpen = false; }
     }
 
-    async void ManageShares(RemoteFile file)
+    async Task ManageShares(RemoteFile file)
     {
+        // WinUI allows only one open ContentDialog per XamlRoot, so any open file, update or quit
+        // dialog makes this call a no-op.
+        if (_fileDialogOpen || _updateDialogOpen || _quitDialogOpen) return;
+        _fileDialogOpen = true;
+        bool create;
+        try
+        {
+        var shares = (await _api.Shares(file.Id)).Items.Where(s => s.Revoked is null).ToList();
         var error = new TextBlock { Foreground = new SolidColorBrush(Colors.OrangeRed), TextWrapping = TextWrapping.Wrap };
         var list = new StackPanel { Spacing = 10 };
+        if (file.IsLegacyPublic) list.Children.Add(new TextBlock { Text = "Der alte öffentliche Bildlink bleibt gültig, bis du die Datei löschst. Hier verwaltest du zusätzlich erstellte Freigaben.", TextWrapping = TextWrapping.Wrap });
+        if (shares.Count == 0) list.Children.Add(new TextBlock { Text = "Für diese Datei wurden noch keine zusätzlichen Freigaben erstellt.", TextWrapping = TextWrapping.Wrap });
         // Only shares that have not been revoked get a row; revoked ones are left out.
-        foreach (var share in file.ActiveShares.Where(s => s.Revoked is null))
+        foreach (var share in shares)
         {
             var copy = new Button { Content = "Kopieren" };
             copy.Click += (_, _) => CopyText(share.Url);
             var edit = new Button { Content = "Vorschautext bearbeiten" };
-            var title = new TextBox { Text = share.Title ?? "", PlaceholderText = "Titel der Vorschau", Header = "Titel" };
-            var note = new TextBox { Text = share.Description ?? "", PlaceholderText = "beschreibender Text der Vorschau", Header = "Beschreibung", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 72 };
+            var title = new TextBox { Text = share.Title ?? "", PlaceholderText = "Titel der Vorschau", Header = "Titel (bis 120 Zeichen)", MaxLength = 120 };
+            var note = new TextBox { Text = share.Description ?? "", PlaceholderText = "beschreibender Text der Vorschau", Header = "Beschreibung (bis 300 Zeichen)", MaxLength = 300, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 72 };
             var save = new Button { Content = "Speichern" };
             var revoke = new Button { Content = "Widerrufen" };
             var editor = new StackPanel { Spacing = 6, Visibility = Visibility.Collapsed, Children = { title, note, save } };
-            var row = new StackPanel { Spacing = 4, Children = { new TextBlock { Text = share.Url, TextWrapping = TextWrapping.Wrap }, new TextBlock { Text = $"{(share.Password ? "geschützt" : "nicht geschützt")} · {(share.MaximumViews is null ? "unbegrenzt" : $"{share.MaximumViews} Aufrufe")}", FontSize = 12, Opacity = 0.7 } } };
+            var row = new StackPanel { Spacing = 4, Children = { new TextBlock { Text = share.Url, TextWrapping = TextWrapping.Wrap }, new TextBlock { Text = ShareDescription(share), TextWrapping = TextWrapping.Wrap }, new TextBlock { Text = $"{(share.HasPassword ? "geschützt" : "nicht geschützt")} · {(share.MaximumViews is null ? "unbegrenzt" : $"{share.MaximumViews} Aufrufe")}", FontSize = 12, Opacity = 0.7 } } };
             edit.Click += (_, _) => editor.Visibility = editor.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
             save.Click += async (_, _) =>
             {
@@ -220,9 +230,97 @@ public sealed partial class MainWindow
             row.Children.Add(editor);
             list.Children.Add(row);
         }
-        var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = $"Freigaben für {file.Filename}", Content = new StackPanel { Spacing = 12, Children = { list, error } }, PrimaryButtonText = "Neue Freigabe", CloseButtonText = "Schließen" };
+        var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = $"Freigaben für {file.Filename}", Content = new ScrollViewer { Content = new StackPanel { Spacing = 12, Children = { list, error } }, MaxHeight = 460, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, PrimaryButtonText = "Neue Freigabe", CloseButtonText = "Schließen" };
+        create = await dialog.ShowAsync() == ContentDialogResult.Primary;
+        }
+        finally { _fileDialogOpen = false; }
         // A new share is created only after this dialog has closed, and only when its primary
-        // button was chosen.
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary) await ShareNewFile(file);
+        // button was chosen; its password is asked first.
+        if (!create) return;
+        var (confirmed, password) = await AskForPassword();
+        if (confirmed) await Share(file, password);
     }
+
+    static string ShareDescription(RemoteShare share)
+        => $"Erstellt am {share.CreatedAt.ToLocalTime():dd.MM.yyyy HH:mm} · {(share.ExpiresAt is { } end ? $"gültig bis {end.ToLocalTime():dd.MM.yyyy HH:mm}" : "ohne Ablauf")}";
+
+    readonly List<TransferJob> _transfers = [];
+
+    /// <summary>Transfers that are still waiting, running or failed keep the app from quitting silently.</summary>
+    bool TransfersNeedAttention => _transfers.Any(job => job.State is TransferState.Waiting or TransferState.Uploading or TransferState.Failed);
+
+    async Task ChooseFiles()
+    {
+        using System.Windows.Forms.OpenFileDialog dialog = new() { Title = "Dateien hochladen", Multiselect = true };
+        if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) await UploadFilesAsync(dialog.FileNames);
+    }
+
+    Task UploadStorageItems(IReadOnlyList<Windows.Storage.IStorageItem> items)
+        => UploadFilesAsync(items.OfType<Windows.Storage.StorageFile>().Select(f => f.Path).ToArray());
+
+    /// <summary>
+    /// Each file gets a row on the transfers page; it keeps the account and folder of the moment
+    /// it was added, and the uploads run one after another.
+    /// </summary>
+    Task UploadFilesAsync(IReadOnlyList<string?> files)
+    {
+        if (_connectedUserId is null) { Notice("Nicht verbunden", "Verbinde dein Discord-Konto, um Dateien hochzuladen.", InfoBarSeverity.Warning); return Task.CompletedTask; }
+        foreach (var path in files.OfType<string>())
+        {
+            var info = new FileInfo(path);
+            var job = new TransferJob { Path = path, Name = info.Name, OwnerId = _connectedUserId, Length = info.Length, LastWriteUtc = info.LastWriteTimeUtc, FolderId = _currentFolderId };
+            // Cancelling a failed file takes it off the list of transfers that need attention.
+            job.Cancel.Click += (_, _) => { if (job.State == TransferState.Uploading) job.Cancellation.Cancel(); else SetState(job, TransferState.Cancelled, "Abgebrochen"); };
+            // A retry keeps the request id, so a file the server already took is not stored twice.
+            job.Retry.Click += (_, _) => { SetState(job, TransferState.Waiting, "Wartet …"); Queue(RunTransfers); };
+            job.Share.Click += (_, _) => Queue(() => Share(job.Result));
+            job.Row.Child = new StackPanel { Spacing = 6, Children = { new TextBlock { Text = job.Name, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold }, job.Progress, job.Status, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { job.Cancel, job.Retry, job.Share } } } };
+            _transfers.Add(job);
+            TransferItems.Children.Add(job.Row);
+        }
+        Notice("Upload gestartet", "Den Fortschritt siehst du unter „Übertragungen“.", InfoBarSeverity.Informational);
+        Queue(RunTransfers);
+        return Task.CompletedTask;
+    }
+
+    async Task RunTransfers()
+    {
+        if (_transferWorkerRunning) return;
+        _transferWorkerRunning = true;
+        try
+        {
+            while (_transfers.FirstOrDefault(job => job.State == TransferState.Waiting) is { } job)
+            {
+                job.Cancellation = CancellationTokenSource.CreateLinkedTokenSource(_transferLifetime.Token);
+                SetState(job, TransferState.Uploading, "Wird hochgeladen …");
+                try
+                {
+                    if (job.OwnerId != _connectedUserId) throw new ApiException("Inzwischen ist ein anderes Konto verbunden. Die Datei wurde nicht hochgeladen.");
+                    var info = new FileInfo(job.Path);
+                    if (!info.Exists || info.Length != job.Length || info.LastWriteTimeUtc != job.LastWriteUtc) throw new IOException("Die Datei wurde seit dem Hinzufügen verändert. Bitte erneut hinzufügen.");
+                    await using var source = new FileStream(job.Path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    job.Result = await _api.UploadFile(source, job.Length, job.Path, job.RequestId, job.FolderId, new Progress<long>(sent => job.Progress.Value = 100.0 * sent / Math.Max(job.Length, 1)), job.Cancellation.Token);
+                    SetState(job, TransferState.Done, "Hochgeladen");
+                }
+                catch (OperationCanceledException) { SetState(job, TransferState.Cancelled, "Abgebrochen"); }
+                catch (Exception error)
+                {
+                    SetState(job, TransferState.Failed, error.Message);
+                    if (error is ApiException { Status: System.Net.HttpStatusCode.Unauthorized }) ShowReconnect();
+                }
+            }
+        }
+        finally { _transferWorkerRunning = false; }
+    }
+
+    static void SetState(TransferJob job, TransferState state, string status)
+    {
+        job.State = state;
+        job.Status.Text = status;
+        job.Cancel.Visibility = state is TransferState.Waiting or TransferState.Uploading or TransferState.Failed ? Visibility.Visible : Visibility.Collapsed;
+        job.Retry.Visibility = state is TransferState.Failed or TransferState.Cancelled ? Visibility.Visible : Visibility.Collapsed;
+        job.Share.Visibility = state == TransferState.Done ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    void StopTransfers() => _transferLifetime.Cancel();
 }

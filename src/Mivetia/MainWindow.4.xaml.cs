@@ -173,19 +173,191 @@ public sealed partial class MainWindow : Window
             GalleryItems.Children.Add(new TextBlock { Text = query.Length == 0 ? "Hier ist Platz für deine Dateien. Ziehe sie ins Fenster oder wähle „Hochladen“." : "Keine passenden Dateien gefunden.", Margin = new Thickness(0, 20, 0, 0), TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.Resources["MutedBrush"] });
     }
 
-    private async Task Share(RemoteFile file)
+    private async Task Share(RemoteFile file, string? password = null)
     {
         try
         {
-            var share = await _api.CreateShare(file.Id);
-            // The server returns a relative path, so the normalized server address is prefixed to
-            // form the full link.
-            var link = AppSettings.Normalize(_settings.ServerUrl) + share!.Url;
-            if (_clipboardAvailable) DataPackage.CreateFromText(link).SetClipboard();
-            ShareCaption.Text = string.IsNullOrWhiteSpace(share.MediaCaption) ? "" : "Aktuelle Einbettung: „" + share.MediaCaption + "“";
-            ShareLink.Text = link;
+            var share = await _api.Share(file.Id, string.IsNullOrEmpty(password) ? null : password, null);
+            CopyText(share.Url);
+            ShareCaption.Text = string.IsNullOrWhiteSpace(share.Title) ? "" : "Aktuelle Einbettung: „" + share.Title + "“";
+            ShareLink.Text = share.Url;
             await ShareDialog.ShowAsync();
         }
         catch (Exception error) { await Dialog("Freigabe nicht möglich", error.Message); }
     }
+
+    private CancellationTokenSource? _thumbnails;
+
+    /// <summary>Cancels the thumbnails of the previous gallery load and starts a new lifetime.</summary>
+    private CancellationToken BeginGalleryThumbnails()
+    {
+        StopThumbnails();
+        _thumbnails = new();
+        return _thumbnails.Token;
+    }
+
+    private void StopThumbnails() => _thumbnails?.Cancel();
+
+    private string FolderPath(string? id)
+    {
+        var names = new List<string>();
+        for (var folder = _folders.Find(f => f.Id == id); folder is not null; folder = _folders.Find(f => f.Id == folder.ParentId)) names.Insert(0, folder.Name);
+        return string.Join(" / ", names.Prepend("Meine Dateien"));
+    }
+
+    private static Border Row(UIElement content, params Button[] actions) => new()
+    {
+        Padding = new Thickness(12),
+        CornerRadius = new CornerRadius(6),
+        Background = (Brush)Application.Current.Resources["CardBackgroundFillColorDefaultBrush"],
+        Child = new StackPanel { Spacing = 8, Children = { content, Buttons(actions) } }
+    };
+
+    private static StackPanel Buttons(Button[] actions)
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        foreach (var action in actions) panel.Children.Add(action);
+        return panel;
+    }
+
+    private UIElement FolderRow(RemoteFolder folder)
+    {
+        var open = new Button { Content = "Öffnen" };
+        open.Click += (_, _) => { _currentFolderId = folder.Id; _page = 1; Queue(LoadGallery); };
+        var rename = new Button { Content = "Umbenennen" };
+        rename.Click += (_, _) => Queue(async () =>
+        {
+            if (await AskForName("Ordner umbenennen", folder.Name, 100) is not { } name) return;
+            await _api.RenameFolder(folder.Id, name);
+            await LoadGallery();
+        });
+        var move = new Button { Content = "Verschieben" };
+        move.Click += (_, _) => Queue(async () =>
+        {
+            var (confirmed, target) = await ChooseTargetFolder(folder.Id, $"„{folder.Name}“ verschieben");
+            if (!confirmed) return;
+            await _api.MoveFolder(folder.Id, target);
+            await LoadGallery();
+        });
+        var delete = new Button { Content = "Löschen" };
+        delete.Click += (_, _) => Queue(async () =>
+        {
+            if (!await ConfirmFileAction($"„{folder.Name}“ löschen?", "Nur ein leerer Ordner kann gelöscht werden.", "Löschen")) return;
+            await _api.DeleteFolder(folder.Id);
+            await LoadGallery();
+        });
+        return Row(new TextBlock { Text = "Ordner · " + folder.Name, FontWeight = FontWeights.SemiBold }, open, rename, move, delete);
+    }
+
+    private UIElement FileRow(RemoteFile file, int generation, CancellationToken thumbnails)
+    {
+        var preview = new Image { Width = 64, Height = 64, Stretch = Stretch.UniformToFill };
+        _ = ShowThumbnail();
+        var details = $"{FormatBytes(file.SizeBytes)} · {file.CreatedAt.ToLocalTime():dd.MM.yyyy HH:mm} · {(file.ActiveShares.Count == 0 ? "privat" : $"{file.ActiveShares.Count} Freigaben")} · {FolderPath(file.FolderId)}";
+        var info = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { preview, new StackPanel { Children = { new TextBlock { Text = file.Filename, FontWeight = FontWeights.SemiBold }, new TextBlock { Text = details, FontSize = 12, Foreground = (Brush)Application.Current.Resources["MutedBrush"] } } } } };
+        var share = new Button { Content = "Link kopieren" };
+        share.Click += (_, _) => Queue(() => Share(file));
+        var shares = new Button { Content = "Freigaben …" };
+        shares.Click += (_, _) => Queue(() => ManageShares(file));
+        var rename = new Button { Content = "Umbenennen" };
+        rename.Click += (_, _) => Queue(async () =>
+        {
+            if (await AskForName("Datei umbenennen", file.Filename, 255) is not { } name) return;
+            await _api.RenameFile(file.Id, name);
+            await LoadGallery();
+        });
+        var move = new Button { Content = "Verschieben" };
+        move.Click += (_, _) => Queue(async () =>
+        {
+            var (confirmed, target) = await ChooseTargetFolder(null, $"„{file.Filename}“ verschieben");
+            if (!confirmed) return;
+            await _api.MoveFile(file.Id, target!);
+            await LoadGallery();
+        });
+        var delete = new Button { Content = "Löschen" };
+        delete.Click += (_, _) => Queue(async () =>
+        {
+            if (!await ConfirmFileAction($"„{file.Filename}“ löschen?", "Die Datei und alle ihre Freigaben werden endgültig gelöscht.", "Löschen")) return;
+            await _api.DeleteFile(file.Id);
+            await LoadGallery();
+        });
+        return Row(info, share, shares, rename, move, delete);
+
+        async Task ShowThumbnail()
+        {
+            // A file without a preview, or a gallery that moved on, simply keeps the empty picture.
+            try
+            {
+                var bytes = await _api.Thumbnail(file.Id, thumbnails);
+                using var stream = await PreviewImageData.Open(bytes, thumbnails);
+                if (generation != _galleryGeneration) return;
+                var image = new BitmapImage();
+                await image.SetSourceAsync(stream);
+                preview.Source = image;
+            }
+            catch (Exception) { }
+        }
+    }
+
+    private string UpdateDirectory => System.IO.Path.Combine(Settings.DataDirectory, "Updates");
+
+    /// <summary>
+    /// Checks now and then for a release; while the window waits in the tray, it also tries the
+    /// automatic install, at the earliest at _nextInstallAttempt.
+    /// </summary>
+    private async void StartUpdates()
+    {
+        UpdateClient.CleanupDownloads(UpdateDirectory);
+        using var client = new UpdateClient();
+        while (!_updatesStopped)
+        {
+            _checkingUpdate = true;
+            try
+            {
+                var release = await client.Check(UpdateClient.CurrentVersion, _updateLifetime.Token);
+                if (release?.Version != _availableUpdate?.Version) _downloadedUpdate = null;
+                _availableUpdate = release;
+                UpdateStatus.Text = release is null ? "Mivetia ist aktuell." : $"Mivetia {release.Version} ist verfügbar.";
+                UpdateButton.Visibility = release is null ? Visibility.Collapsed : Visibility.Visible;
+            }
+            catch (Exception error) when (!_updatesStopped) { UpdateStatus.Text = "Die Update-Prüfung ist fehlgeschlagen: " + error.Message; }
+            catch (Exception) { return; }
+            finally { _checkingUpdate = false; }
+            if (!_shown && DateTime.UtcNow >= _nextInstallAttempt) await Safe(() => CheckUpdates(false));
+            try { await Task.Delay(TimeSpan.FromHours(1), _updateLifetime.Token); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    private void StopUpdates()
+    {
+        _updatesStopped = true;
+        _updateLifetime.Cancel();
+    }
+
+    private async Task<bool> DownloadUpdate(bool notify)
+    {
+        _downloadingUpdate = true;
+        try
+        {
+            using var client = new UpdateClient();
+            _downloadedUpdate = await client.Download(_availableUpdate!, UpdateDirectory, new Progress<double>(percent => UpdateStatus.Text = $"Update wird geladen … {percent:0} %"), _updateLifetime.Token);
+            UpdateStatus.Text = $"Mivetia {_availableUpdate!.Version} ist geladen und geprüft.";
+            if (notify) Notice("Update bereit", $"Mivetia {_availableUpdate.Version} wird installiert, sobald nichts mehr offen ist.", InfoBarSeverity.Informational);
+            return true;
+        }
+        catch (Exception error) when (!_updatesStopped)
+        {
+            UpdateStatus.Text = "Das Update konnte nicht geladen werden: " + error.Message;
+            return false;
+        }
+        finally { _downloadingUpdate = false; }
+    }
+
+    /// <summary>
+    /// An update waits while a capture, upload, import, dialog or other operation runs, while a
+    /// transfer needs attention and while preview texts are not saved.
+    /// </summary>
+    private bool UpdateIdle => !_busy && !_importing && _pending is null && !_fileDialogOpen && !_updateDialogOpen && !_quitDialogOpen
+        && _activeOperations == 0 && _pairing is null && !_disconnecting && !TransfersNeedAttention && !EmbedChanged;
 }

@@ -12,64 +12,6 @@ namespace Mivetia;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task UploadFile(RemoteFile file)
-    {
-        // WinUI allows only one open ContentDialog per XamlRoot, so any open file, update or quit
-        // dialog makes this call a no-op.
-        if (_fileDialogOpen || _updateDialogOpen || _quitDialogOpen) return;
-        _fileDialogOpen = true;
-        try
-        {
-        var shares = (await _api.Shares(file.Id)).Items;
-        var list = new StackPanel { Spacing = 16 };
-        var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Colors.Orange) };
-        // This block serves as the shared status line for copy, save and revoke messages in every
-        // row.
-        list.Children.Add(error);
-        if (file.IsLegacyPublic) list.Children.Add(new TextBlock { Text = "Der alte öffentliche Bildlink bleibt gültig, bis du die Datei löschst. Hier verwaltest du zusätzlich erstellte Freigaben.", TextWrapping = TextWrapping.Wrap });
-        if (shares.Count == 0) list.Children.Add(new TextBlock { Text = "Für diese Datei wurden noch keine zusätzlichen Freigaben erstellt.", TextWrapping = TextWrapping.Wrap });
-        foreach (var share in shares)
-        {
-            var row = new StackPanel { Spacing = 8 };
-            row.Children.Add(new TextBlock { Text = ShareDescription(share), TextWrapping = TextWrapping.Wrap });
-            row.Children.Add(new TextBox { Text = share.Url, IsReadOnly = true, Header = "Freigabelink" });
-            var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            var copy = new Button { Content = "Link kopieren" };
-            copy.Click += (_, _) => { CopyToClipboard(share.Url); error.Text = "Link in die Zwischenablage kopiert."; };
-            var preview = new Button { Content = "Vorschau ändern" };
-            var editor = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
-            var bodyTitle = new TextBox { Header = "Titel (bis 120 Zeichen)", MaxLength = 120, Text = share.Title ?? "", PlaceholderText = "Kontovorgabe verwenden" };
-            var bodyDescription = new TextBox { Header = "Beschreibung (bis 300 Zeichen)", MaxLength = 300, Text = share.Description ?? "", PlaceholderText = "Kontovorgabe verwenden", TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, MinHeight = 80 };
-            var save = new Button { Content = "Vorschautext speichern" };
-            editor.Children.Add(bodyTitle);
-            editor.Children.Add(bodyDescription);
-            editor.Children.Add(new TextBlock { Text = "Leer = Kontovorgabe. Passwort und Ablauf bleiben erhalten.", TextWrapping = TextWrapping.Wrap, FontSize = 12 });
-            editor.Children.Add(save);
-            preview.Click += (_, _) => editor.Visibility = editor.Visibility == Visibility.Collapsed ? Visibility.Visible : Visibility.Collapsed;
-            save.Click += async (_, _) =>
-            {
-                // The file URL and settings change only after the server accepts the new text.
-                try { await _api.UpdateShareText(share.Id, bodyTitle.Text, bodyDescription.Text); error.Text = "Vorschau aktualisiert."; editor.Visibility = Visibility.Collapsed; file.Url = share.Url; Assets.Browser.Save(_settings); }
-                catch (Exception ex) { error.Text = ex.Message; }
-            };
-            var revoke = new Button { Content = "Widerrufen" };
-            revoke.Click += async (_, _) =>
-            {
-                await _api.RevokeShare(share.Id);
-                // If the revoked link was the selected or current link, clear it from the file and
-                // from settings so the dead URL is not offered again.
-                if (share.Selected || file.Url == share.Url) { file.Url = ""; _settings.LastUrl = ""; Assets.Browser.Save(_settings); }
-                error.Text = "Freigabe widerrufen. Er kann nicht mehr geöffnet werden.";
-                list.Children.Remove(row);
-            };
-            actions.Children.Add(copy); actions.Children.Add(preview); actions.Children.Add(revoke);
-            row.Children.Add(actions); row.Children.Add(editor); list.Children.Add(row);
-        }
-        var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = "Freigaben verwalten", Content = new ScrollViewer { Content = list, MaxHeight = 460, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, CloseButtonText = "Schließen" };
-        await dialog.ShowAsync();
-        }
-        finally { _fileDialogOpen = false; }
-    }
     private async void Nav_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
     {
         // SelectionChanged can fire before the named page elements are assigned. A null
@@ -128,4 +70,108 @@ public sealed partial class MainWindow : Window
         // disposed.
         await UploadPending();
     }
+
+    /// <summary>
+    /// The window leaves the screen while it captures, so it is not in the picture; a capture from
+    /// the tray leaves it hidden.
+    /// </summary>
+    private async Task Capture(CaptureMode mode, bool editor = false, CaptureIntent intent = CaptureIntent.PublicLink)
+    {
+        if (_busy || _importing || _pending is not null || _fileDialogOpen || _updateDialogOpen || _quitDialogOpen || _installingUpdate || _quit) { Notice("Vorgang noch offen", "Bitte schließe die Aufnahme oder den geöffneten Dialog zuerst ab.", InfoBarSeverity.Warning); return; }
+        _busy = true;
+        var shown = _shown;
+        System.Drawing.Bitmap? image = null, edited = null;
+        try
+        {
+            if (shown) { AppWindow.Hide(); await Task.Delay(300); }
+            image = CaptureService.Capture(mode);
+            if (image is null) return;
+            if (editor || _settings.EditBeforeUpload)
+            {
+                using var form = new ImageEditor(image, intent);
+                if (form.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                edited = form.Result;
+            }
+            _pending = new CaptureSubmission(CaptureService.Encode(edited ?? image), $"Screenshot-{DateTime.Now:yyyy-MM-dd-HHmmss}.png", intent, _currentFolderId, _connectedUserId, null);
+        }
+        finally
+        {
+            image?.Dispose();
+            edited?.Dispose();
+            if (shown) AppWindow.Show();
+            _busy = false;
+        }
+        await UploadPending();
+    }
+
+    /// <summary>
+    /// Uploads the pending capture into the account it was made for and, for a public capture,
+    /// copies a new share link. A failure keeps the capture for retry, local save or discard.
+    /// </summary>
+    private async Task UploadPending()
+    {
+        if (_pending is not { } pending || _busy) return;
+        // A capture made before any account was connected goes to the account connected now.
+        if (_connectedUserId is null || (pending.OwnerId ?? _connectedUserId) != _connectedUserId)
+        {
+            RetryPanel.Visibility = Visibility.Visible;
+            Notice("Nicht hochgeladen", _connectedUserId is null ? "Verbinde dein Discord-Konto, um die Aufnahme hochzuladen, oder speichere sie lokal." : "Die Aufnahme gehört zu einem anderen Konto. Speichere sie lokal oder verwirf sie.", InfoBarSeverity.Warning);
+            return;
+        }
+        _busy = true;
+        _screenshotUpload = new CancellationTokenSource();
+        RetryPanel.Visibility = Visibility.Collapsed;
+        CancelScreenshotButton.Visibility = Visibility.Visible;
+        try
+        {
+            if (pending.UploadedFile is null)
+            {
+                Notice("Wird hochgeladen …", pending.Filename, InfoBarSeverity.Informational);
+                var file = await _api.UploadFile(new MemoryStream(pending.Bytes), pending.Bytes.Length, pending.Filename, pending.RequestId, pending.FolderId, new Progress<long>(sent => StatusBar.Message = $"{pending.Filename} · {100 * sent / Math.Max(pending.Bytes.Length, 1)} %"), _screenshotUpload.Token);
+                _pending = pending = pending with { UploadedFile = file };
+            }
+            _lastStoredFile = pending.UploadedFile;
+            _lastCaptureShare = null;
+            _lastShareUncertain = false;
+            if (pending.Intent == CaptureIntent.PublicLink)
+            {
+                // Until the server answers, a share may exist or not; the button then opens the
+                // share manager instead of making a second link.
+                _lastShareUncertain = true;
+                _lastCaptureShare = await _api.Share(_lastStoredFile!.Id, null, null, requestId: pending.RequestId + "-share", cancellation: _screenshotUpload.Token);
+                _lastShareUncertain = false;
+                CopyText(_lastCaptureShare.Url);
+            }
+            _pending = null;
+            Notice(_lastCaptureShare is null ? "Privat gespeichert" : "Link kopiert", _lastCaptureShare?.Url ?? pending.Filename, InfoBarSeverity.Success);
+        }
+        catch
+        {
+            RetryPanel.Visibility = Visibility.Visible;
+            throw;
+        }
+        finally
+        {
+            _busy = false;
+            CancelScreenshotButton.Visibility = Visibility.Collapsed;
+            _screenshotUpload.Dispose();
+            _screenshotUpload = null;
+            if (_lastStoredFile is not null)
+            {
+                LastSharePanel.Visibility = Visibility.Visible;
+                LastShareLink.Header = _lastCaptureShare is null ? "Datei" : "Link";
+                LastShareLink.Text = _lastCaptureShare?.Url ?? _lastStoredFile.Filename;
+                LastStoredStatus.Text = _lastCaptureShare is not null ? "ZULETZT GETEILT · LINK KOPIERT" : _lastShareUncertain ? "ZULETZT GESPEICHERT · FREIGABE UNKLAR" : "ZULETZT GESPEICHERT · PRIVAT";
+                LastShareAction.Content = _lastCaptureShare is not null ? "Link kopieren" : _lastShareUncertain ? "Freigaben prüfen …" : "Link erstellen";
+            }
+        }
+    }
+
+    private static Task<System.Drawing.Bitmap> DecodeBitmap(byte[] bytes) => Task.Run(() =>
+    {
+        using var input = new MemoryStream(bytes);
+        using var decoded = System.Drawing.Image.FromStream(input);
+        // A copy does not depend on the stream staying open.
+        return new System.Drawing.Bitmap(decoded);
+    });
 }

@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Mivetia.Services;
 using System.Diagnostics;
+using System.Net;
 using System.Text.Json;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
@@ -14,6 +15,152 @@ namespace Mivetia;
 
 public sealed partial class MainWindow
 {
+    private readonly Settings _settings;
+    private readonly ApiClient _api;
+    private readonly DesktopIntegration _desktop;
+    private readonly CancellationTokenSource _transferLifetime = new(), _updateLifetime = new();
+    private CancellationTokenSource? _pairing, _screenshotUpload;
+    private bool _busy, _importing, _disconnecting, _transferWorkerRunning, _fileDialogOpen, _updateDialogOpen, _quitDialogOpen, _quit, _initialized, _filesClosed;
+    private bool _installingUpdate, _checkingUpdate, _downloadingUpdate, _updatesStopped, _lastShareUncertain, _shown = true;
+    private int _galleryGeneration, _accountGeneration, _activeOperations, _page = 1;
+    private string? _connectedUserId, _currentFolderId, _downloadedUpdate;
+    private List<RemoteFolder> _folders = [];
+    private RemoteFile? _lastStoredFile;
+    private RemoteShare? _lastCaptureShare;
+    private CaptureSubmission? _pending;
+    private UpdateRelease? _availableUpdate;
+    private DateTime _nextInstallAttempt;
+    private EmbedPreferences? _embed;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _settings = Settings.Load();
+        _api = new ApiClient(_settings.ServerUrl);
+        _desktop = new DesktopIntegration(HotkeyCapture, PrivateHotkeyCapture, OpenTray, EditHotkeyCapture, ExitTray);
+        AppWindow.Closing += Closing;
+        base.Closed += Closed;
+        base.Closed += (_, _) => _filesClosed = true;
+        foreach (uint key in Enumerable.Range(0x41, 26).Concat(Enumerable.Range(0x70, 12)).Append(0x2C))
+        {
+            HotkeyKey.Items.Add(new ComboBoxItem { Content = HotkeyText(0, key), Tag = key });
+            PrivateHotkeyKey.Items.Add(new ComboBoxItem { Content = HotkeyText(0, key), Tag = key });
+        }
+        HotkeyKey.SelectedItem = HotkeyKey.Items.Cast<ComboBoxItem>().FirstOrDefault(Saved);
+        PrivateHotkeyKey.SelectedItem = PrivateHotkeyKey.Items.Cast<ComboBoxItem>().FirstOrDefault(PrivateSaved);
+        (ControlKey.IsChecked, ShiftKey.IsChecked, AltKey.IsChecked) = ((_settings.HotkeyModifiers & 2) != 0, (_settings.HotkeyModifiers & 4) != 0, (_settings.HotkeyModifiers & 1) != 0);
+        (PrivateControlKey.IsChecked, PrivateShiftKey.IsChecked, PrivateAltKey.IsChecked) = ((_settings.PrivateHotkeyModifiers & 2) != 0, (_settings.PrivateHotkeyModifiers & 4) != 0, (_settings.PrivateHotkeyModifiers & 1) != 0);
+        HotkeyHint.Text = HotkeyText();
+        PrivateHotkeyHint.Text = HotkeyText(_settings.PrivateHotkeyModifiers, _settings.PrivateHotkeyKey);
+        EditToggle.IsOn = _settings.EditBeforeUpload;
+        AutostartToggle.IsOn = _settings.Autostart;
+        TrayToggle.IsOn = _settings.MinimizeToTray;
+        NotificationToggle.IsOn = _settings.Notify;
+    }
+
+    private void Notice(string title, string message, InfoBarSeverity severity)
+    {
+        StatusBar.Title = title;
+        StatusBar.Message = message;
+        StatusBar.Severity = severity;
+        StatusBar.IsOpen = true;
+        // While the window waits in the tray, the notice also goes out as a system notification.
+        if (!_shown && _settings.Notify) _desktop.Notify(title, message);
+    }
+
+    /// <summary>
+    /// Runs the work on the UI thread in the order it was queued; the busy flags, not the queue,
+    /// keep operations from overlapping.
+    /// </summary>
+    private void Queue(Func<Task> work) => DispatcherQueue.TryEnqueue(async () => await Safe(work));
+
+    private async Task Safe(Func<Task> work)
+    {
+        try { await work(); }
+        catch (OperationCanceledException) { Notice("Abgebrochen", "Der Vorgang wurde abgebrochen.", InfoBarSeverity.Informational); }
+        catch (ApiException error) when (error.Status == HttpStatusCode.Unauthorized) { ShowReconnect(); Notice("Bitte erneut verbinden", error.Message, InfoBarSeverity.Warning); }
+        catch (Exception error) { Notice("Das hat nicht geklappt", error.Message, InfoBarSeverity.Error); }
+    }
+
+    /// <summary>
+    /// WinUI shows one dialog at a time, so while another is open the message goes to the status bar.
+    /// </summary>
+    private async Task Dialog(string title, string message)
+    {
+        if (_fileDialogOpen || _updateDialogOpen || _quitDialogOpen) { Notice(title, message, InfoBarSeverity.Error); return; }
+        _fileDialogOpen = true;
+        try { await new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap }, CloseButtonText = "OK" }.ShowAsync(); }
+        finally { _fileDialogOpen = false; }
+    }
+
+    private async Task<bool> ConfirmFileAction(string title, string message, string action)
+    {
+        if (_fileDialogOpen || _updateDialogOpen || _quitDialogOpen) return false;
+        _fileDialogOpen = true;
+        try
+        {
+            var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap }, PrimaryButtonText = action, CloseButtonText = "Abbrechen", DefaultButton = ContentDialogButton.Close };
+            return await dialog.ShowAsync() == ContentDialogResult.Primary;
+        }
+        finally { _fileDialogOpen = false; }
+    }
+
+    private void CopyText(string text)
+    {
+        var package = new DataPackage();
+        package.SetText(text);
+        Clipboard.SetContent(package);
+    }
+
+    private static string? OptionalText(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+
+    private async Task LoadSettingsPage()
+    {
+        VersionText.Text = "Version " + UpdateClient.DisplayVersion;
+        if (_api.IsAuthenticated) await LoadEmbedSettings(true);
+    }
+
+    /// <summary>Preview texts typed on the settings page that are not saved yet.</summary>
+    private bool EmbedChanged => _embed is not null && (EmbedTitle.Text != (_embed.Title ?? "") || EmbedDescription.Text != (_embed.Description ?? ""));
+
+    /// <summary>
+    /// Opening the page again keeps unsaved text; the reload button replaces it with the saved one.
+    /// </summary>
+    private async Task LoadEmbedSettings(bool keepChanges)
+    {
+        if (keepChanges && EmbedChanged) return;
+        int generation = _accountGeneration;
+        EmbedPreferences loaded = await _api.EmbedDefaults();
+        if (generation == _accountGeneration) ResetEmbedSettings(loaded);
+    }
+
+    /// <summary>Shows the given account defaults, or empty fields when the account changes.</summary>
+    private void ResetEmbedSettings(EmbedPreferences? preferences = null)
+    {
+        _embed = preferences;
+        EmbedTitle.Text = preferences?.Title ?? "";
+        EmbedDescription.Text = preferences?.Description ?? "";
+    }
+
+    private void SaveEmbed_Click(object sender, RoutedEventArgs e) => Queue(async () =>
+    {
+        _activeOperations++;
+        try { ResetEmbedSettings(await _api.SaveEmbedDefaults(EmbedTitle.Text, EmbedDescription.Text)); }
+        finally { _activeOperations--; }
+        Notice("Gespeichert", "Neue Freigaben ohne eigene Vorschautexte zeigen diese Texte.", InfoBarSeverity.Success);
+    });
+
+    private void ReloadEmbed_Click(object sender, RoutedEventArgs e) => Queue(ReloadEmbed);
+    private void Update_Click(object sender, RoutedEventArgs e) => Queue(() => CheckUpdates(true));
+    private void UpFolder_Click(object sender, RoutedEventArgs e) { _currentFolderId = _folders.Find(f => f.Id == _currentFolderId)?.ParentId; _page = 1; Queue(LoadGallery); }
+
+    private void NewFolder_Click(object sender, RoutedEventArgs e) => Queue(async () =>
+    {
+        if (await AskForName("Neuer Ordner", "", 100) is not { } name) return;
+        await _api.CreateFolder(name, _currentFolderId);
+        await LoadGallery();
+    });
+
     /// <summary>
     /// Only one account operation may run at a time; pairing is refused while any upload, import,
     /// disconnect or modal dialog is active, and the second check stops a second pairing from
@@ -154,7 +301,7 @@ public sealed partial class MainWindow
         Notice("Gerät getrennt", "Deine Dateien bleiben in deinem Konto gespeichert.", InfoBarSeverity.Informational);
     }
 
-    private Task LoadGallery() => LoadFileGallery();
+    private Task LoadGallery() => LoadGalleryAsync(_transferLifetime.Token);
 
     /// <summary>
     /// Decimal units; 1,234,567 bytes gives "1.2 MB" and 999 bytes gives "1 KB".
@@ -244,7 +391,7 @@ public sealed partial class MainWindow
     private void Window_Click(object sender, RoutedEventArgs e) => Queue(() => Capture(CaptureMode.Window));
     private void EditCapture_Click(object sender, RoutedEventArgs e) => Queue(() => Capture(CaptureMode.Region, editor: true));
     private void ChooseFiles_Click(object sender, RoutedEventArgs e) => Queue(() => Import(ChooseFiles));
-    private void Paste_Click(object sender, RoutedEventArgs e) => Queue(() => Import(PasteImage));
+    private void Paste_Click(object sender, RoutedEventArgs e) => Queue(() => Import(CapturePaste));
     private void Connect_Click(object sender, RoutedEventArgs e) => Queue(Connect);
     private void CancelPairing_Click(object sender, RoutedEventArgs e) => _pairing?.Cancel();
     private void Disconnect_Click(object sender, RoutedEventArgs e) => Queue(Disconnect);
@@ -253,7 +400,7 @@ public sealed partial class MainWindow
         if (_lastCaptureShare is not null) { CopyText(_lastCaptureShare.Url); return; }
         // When it is unclear whether a share was created for the last file, the share manager
         // opens instead of creating a possible duplicate.
-        if (_lastStoredFile is not null) Queue(() => _lastShareUncertain ? ManageShares(_lastStoredFile) : CreateShare(_lastStoredFile));
+        if (_lastStoredFile is not null) Queue(() => _lastShareUncertain ? ManageShares(_lastStoredFile) : Share(_lastStoredFile));
     }
 
     private void CancelScreenshot_Click(object sender, RoutedEventArgs e) => _screenshotUpload?.Cancel();
