@@ -252,7 +252,7 @@ public sealed partial class MainWindow : Window
     private UIElement FileRow(RemoteFile file, int generation, CancellationToken thumbnails)
     {
         var preview = new Image { Width = 64, Height = 64, Stretch = Stretch.UniformToFill };
-        _ = ShowThumbnail();
+        if (file.Kind == "image") _ = ShowThumbnail();
         var details = $"{FormatBytes(file.SizeBytes)} · {file.CreatedAt.ToLocalTime():dd.MM.yyyy HH:mm} · {(file.ActiveShares.Count == 0 ? "privat" : $"{file.ActiveShares.Count} Freigaben")} · {FolderPath(file.FolderId)}";
         var info = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { preview, new StackPanel { Children = { new TextBlock { Text = file.Filename, FontWeight = FontWeights.SemiBold }, new TextBlock { Text = details, FontSize = 12, Foreground = (Brush)Application.Current.Resources["MutedBrush"] } } } } };
         var share = new Button { Content = "Link kopieren" };
