@@ -28,9 +28,8 @@ public static class StubServer
         app.Use(async (context, next) =>
         {
             var path = context.Request.Path.Value ?? "";
-            var token = context.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
             bool known;
-            lock (store) known = store.Tokens.Contains(token);
+            lock (store) known = store.Tokens.Contains(Token(context.Request));
             if (path is "/api/devices/start" or "/api/devices/poll" or "/api/health" || known) await next();
             else context.Response.StatusCode = StatusCodes.Status401Unauthorized;
         });
@@ -54,7 +53,7 @@ public static class StubServer
         });
         app.MapPost("/api/devices/revoke", (HttpRequest request) =>
         {
-            lock (store) store.Tokens.Remove(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+            lock (store) store.Tokens.Remove(Token(request));
             return Results.Ok(new { });
         });
         app.MapGet("/api/health", () => Results.Ok(new { MaxFileBytes = MaximumFileBytes, PrivateUploads = true, FilesApiVersion = 1 }));
@@ -255,6 +254,7 @@ public static class StubServer
         return app;
     }
 
+    static string Token(HttpRequest request) => request.Headers.Authorization.ToString().Replace("Bearer ", "");
     static string Id() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
     static string? Blank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
     static IResult Fail(int status, string detail) => Results.Json(new { detail }, statusCode: status);
