@@ -261,7 +261,7 @@ public sealed partial class MainWindow
         SidebarStorage.Text = storage;
         // Unlimited accounts show an empty bar; the clamp keeps usage above quota at 100.
         SidebarQuota.Value = u.IsUnlimited ? 0 : Math.Clamp(100.0 * u.UsedBytes / (u.QuotaBytes ?? 3_000_000_000L), 0, 100);
-        AccountDetail.Text = $"Verbunden als {u.DisplayName} (@{u.Username})\n{storage}";
+        AccountDetail.Text = $"Verbunden als {u.DisplayName ?? u.Username} (@{u.Username})\n{storage}";
         ConnectCard.Visibility = Visibility.Collapsed;
         DisconnectButton.IsEnabled = true;
     }
@@ -345,7 +345,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// The flag check keeps the initial loading of toggle states from writing settings back.
     /// </summary>
-    private void EditToggle_Toggled(object sender, RoutedEventArgs e) { if (!_initialized) return; _settings.EditBeforeUpload = EditToggle.IsOn; _settings.Save(); }
+    private void EditToggle_Toggled(object sender, RoutedEventArgs e) { if (!_initialized) return; _settings.EditBeforeUpload = EditToggle.IsOn; try { _settings.Save(); } catch (Exception exception) { Notice("Das hat nicht geklappt", exception.Message, InfoBarSeverity.Error); } }
 
     private async void Settings_Toggled(object sender, RoutedEventArgs e)
     {

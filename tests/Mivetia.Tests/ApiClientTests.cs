@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using Mivetia.Services;
@@ -113,7 +114,13 @@ public class ApiClientTests
     {
         await using var stub = await Stub.Start();
         var file = await Upload(stub.Api, "a.png", [1]);
-        var share = await stub.Api.Share(file.Id, "geheim", DateTimeOffset.UtcNow.AddDays(1), "Titel", null, "k1");
+        // The expiry is sent the same way whatever time separator the machine's culture uses.
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.TimeSeparator = ".";
+        CultureInfo.CurrentCulture = culture;
+        var expiry = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero);
+        var share = await stub.Api.Share(file.Id, "geheim", expiry, "Titel", null, "k1");
+        Assert.Equal(expiry.UtcDateTime, share.ExpiresAt);
         Assert.True(share.HasPassword);
         Assert.StartsWith(stub.Address + "/s/", share.Url);
         Assert.Equal(share.Id, (await stub.Api.Share(file.Id, "geheim", null, requestId: "k1")).Id);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -153,7 +154,7 @@ public sealed class ApiClient : IDisposable
             Content = JsonContent.Create(new
             {
                 password,
-                expiresAt = expiresAt?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffff'Z'"),
+                expiresAt = expiresAt?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.ffffff'Z'", CultureInfo.InvariantCulture),
                 embedTitle = title,
                 embedDescription = description
             }, options: Json)

@@ -117,7 +117,7 @@ public sealed class ImageEditor : Form
         {
             // Cropping needs both sides at least 2 px; a thin strip is dropped without taking an
             // undo snapshot.
-            if (area.Width < 2 || area.Height < 2) return; PushUndo();
+            if (area.Width < 2 || area.Height < 2) { _canvas.Invalidate(); return; } PushUndo();
             var cropped = _image.Clone(area, PixelFormat.Format32bppArgb); _image.Dispose(); _image = cropped;
         }
         else
